@@ -90,7 +90,7 @@ internal sealed class Win : Window
             // WebView2 may send small messages as JSON objects or wrap strings.
             using var doc = JsonDocument.Parse(
                 e.WebMessageAsJson != null && e.WebMessageAsJson.Length > 0 && e.WebMessageAsJson.StartsWith("\"")
-                ? System.Text.Json.JsonSerializer.Deserialize<string>(e.WebMessageAsJson)!
+                ? JsonSerializer.Deserialize<string>(e.WebMessageAsJson)!
                 : e.WebMessageAsJson!);
             var r = doc.RootElement;
             // Only "save" messages are acted on; a missing "t" or "name" property throws
